@@ -68,9 +68,9 @@ public class RenterixDialogBase : MonoBehaviour
 
         if (!Renterix.RenterixSender.s_sender.IsOnline())
         {
-            // Hide runs the done callback; Show does not return here, so when both checks fail the
-            // callback fires twice.
+            // Hide runs the done callback, so Show returns here to fire it only once.
             Hide("Renterix dialog only works when online");
+            return;
         }
 
         if (Renterix.RenterixDownloader.s_downloader.GetNumChoices() < 2)

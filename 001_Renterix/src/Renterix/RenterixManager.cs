@@ -3,6 +3,12 @@ using UnityEngine;
 
 namespace  Renterix
 {
+	//Called with the dialog's result when a brand dialog is hidden
+	public delegate void DialogDoneCallback(string result);
+
+	//Called with "Success" or "Connection Failed" once the server connection has settled
+	public delegate void StatusCallback(string status);
+
 	/// <summary>
 	/// Singleton that owns the ad system: the first instance to reach Start becomes s_manager,
 	/// later ones destroy their own GameObject. Most statics assume s_manager and the helper
@@ -51,6 +57,9 @@ namespace  Renterix
 		public Camera m_camera;
 
 		public string m_gameKey;
+
+		//Address of the ad server, such as http://host:port (an empty or unreachable one makes the connection fail)
+		public string m_serverUrl;
 
         public RenterixDialogBase m_dialogPrefab;
 
