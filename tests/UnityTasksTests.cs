@@ -119,6 +119,12 @@ public class UnityTasksTests
             Assert.True(withCancellation.IsCanceled);
             Assert.IsType<InvalidOperationException>(onInactive.GetError());
             Assert.Contains("inactive", interrupted.GetError().Message);
+
+            // On quit, the objects that go away leave their tasks as they are
+            Host quitting = NewHost();
+            Task left = quitting.RunTask(Forever());
+            EngineLoop.Quit();
+            Assert.False(left.IsCompleted);
         });
     }
 

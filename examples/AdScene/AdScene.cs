@@ -136,5 +136,6 @@ public class AdScene
         Task move = scene.m_sprite.MoveTo(new Vector3(0, 2, 0), 3f).Observe("Move the banner sprite");
         RunFramesUntil(() => move.IsCompleted);
         Console.WriteLine("Banner sprite now at " + scene.m_sprite.transform.position);
+        EngineLoop.Quit();
     }
 }

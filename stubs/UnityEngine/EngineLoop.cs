@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -17,6 +18,7 @@ namespace UnityEngine
         // Enters play mode: sets Application.isPlaying and calls every
         // [RuntimeInitializeOnLoadMethod] static method of the scripts, in the loaded assemblies
         // and those the caller references.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Start()
         {
             Application.isPlaying = true;
@@ -78,6 +80,20 @@ namespace UnityEngine
                 }
             }
             s_coroutines.RemoveAll(c => c.m_done);
+        }
+
+        // Leaves play mode: OnApplicationQuit on every behaviour, then the scene is cleared.
+        public static void Quit()
+        {
+            foreach (MonoBehaviour b in LiveBehaviours())
+            {
+                if (b.m_awoken && !b.m_destroyed)
+                {
+                    b.SendMessage("OnApplicationQuit");
+                }
+            }
+            Clear();
+            Application.isPlaying = false;
         }
 
         // Destroys every object in the scene, for a fresh start.

@@ -163,7 +163,8 @@ namespace UnityEngine
 
         public static void Save()
         {
-            File.WriteAllText(s_file ?? Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"), JsonSerializer.Serialize(Values()));
+            string json = JsonSerializer.Serialize(Values());
+            File.WriteAllText(s_file, json);
         }
     }
 
