@@ -70,16 +70,12 @@ namespace UnityEngine
             }
             foreach (Coroutine c in s_coroutines.ToArray())
             {
-                if (c.m_done || c.m_owner == null)
-                {
-                    s_coroutines.Remove(c);
-                }
-                else if (c.IsDoneWaiting())
+                if (!c.m_done && c.m_owner != null && c.IsDoneWaiting())
                 {
                     c.Resume();
                 }
             }
-            s_coroutines.RemoveAll(c => c.m_done);
+            s_coroutines.RemoveAll(c => c.m_done || c.m_owner == null);
         }
 
         // Leaves play mode: OnApplicationQuit on every behaviour, then the scene is cleared.

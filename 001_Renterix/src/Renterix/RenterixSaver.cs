@@ -10,11 +10,16 @@ namespace Renterix
         //Guids asked for or cached during this run (the other cached images are purged)
         HashSet<string> m_usedGuids = new HashSet<string>();
 
-        string GetPath(string guid)
+        string GetFolder()
         {
             string folder = Path.Combine(Application.persistentDataPath, "RenterixCache");
             Directory.CreateDirectory(folder);
-            return Path.Combine(folder, guid + ".png");
+            return folder;
+        }
+
+        string GetPath(string guid)
+        {
+            return Path.Combine(GetFolder(), guid + ".png");
         }
 
         //A file url when the image is cached, else null
@@ -38,7 +43,7 @@ namespace Renterix
         //Deletes the cached images that this run neither asked for nor cached
         public void PurgeOldImages()
         {
-            foreach (string path in Directory.GetFiles(Path.GetDirectoryName(GetPath("")), "*.png"))
+            foreach (string path in Directory.GetFiles(GetFolder(), "*.png"))
             {
                 if (!m_usedGuids.Contains(Path.GetFileNameWithoutExtension(path)))
                 {
