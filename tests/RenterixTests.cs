@@ -298,6 +298,17 @@ public class RenterixTests
             Assert.Equal(Color.red, scene.m_quad.GetComponent<LineRenderer>().startColor);
             Assert.Equal(Color.green, big.GetComponent<LineRenderer>().endColor);
             Assert.StartsWith("Current: 36", big.GetDebugText());
+            // Each side of the outline is level or upright: it goes round the corners
+            foreach (RenterixTexture placement in new[] { scene.m_sprite, scene.m_quad })
+            {
+                LineRenderer line = placement.GetComponent<LineRenderer>();
+                for (int i = 0; i < 4; i++)
+                {
+                    Vector3 from = line.GetPosition(i);
+                    Vector3 to = line.GetPosition((i + 1) % 4);
+                    Assert.True((from.x == to.x) != (from.y == to.y), placement.gameObject.name + " side " + i);
+                }
+            }
 
             scene.m_manager.m_debugSizeThreshold = false;
             Engine.RunFor(0.2f);

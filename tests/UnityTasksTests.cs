@@ -43,6 +43,7 @@ public class UnityTasksTests
             List<int> ranOn = new List<int>();
             Task worker = Task.Run(() =>
             {
+                MainThreadHelper.Execute(() => throw new InvalidOperationException("thrown on the main thread"));
                 MainThreadHelper.Execute(() => ranOn.Add(Environment.CurrentManagedThreadId));
                 MainThreadHelper.ExecuteAsync(() => ranOn.Add(Environment.CurrentManagedThreadId)).Wait();
                 Assert.True(MainThreadHelper.TryExecute(() => ranOn.Add(Environment.CurrentManagedThreadId)));
@@ -167,8 +168,10 @@ public class UnityTasksTests
             Task skipped = source.Task.OnSuccess(() => ranOnSuccess = true);
             Task final = source.Task.Finally(t => Assert.True(t.IsFaulted));
             Task fallback = ((Task)source.Task).WithFallback(() => Task.CompletedTask);
+            Task<int> canceled = Task.FromCanceled<int>(new CancellationToken(true));
+            Task<int>[] canceledFinally = { canceled.Finally(() => { }), canceled.Finally(t => { }) };
             source.SetException(new AggregateException(new InvalidOperationException("boom")));
-            Engine.RunUntil(() => new[] { onError, otherType, skipped, final, fallback }.All(t => t.IsCompleted));
+            Engine.RunUntil(() => new[] { onError, otherType, skipped, final, fallback }.Concat(canceledFinally).All(t => t.IsCompleted));
 
             Assert.Equal("boom", handled.Message);
             Assert.Equal(TaskStatus.RanToCompletion, onError.Status);
@@ -177,6 +180,7 @@ public class UnityTasksTests
             Assert.Same(handled, skipped.GetError());
             Assert.Same(handled, final.GetError());
             Assert.Equal(TaskStatus.RanToCompletion, fallback.Status);
+            Assert.All(canceledFinally, t => Assert.True(t.IsCanceled));
             Assert.Same(handled, Assert.Throws<InvalidOperationException>(() => source.Task.AssertCompletion()));
             Assert.Same(handled, new AggregateException(new AggregateException(handled)).Unwrap());
             TaskCompletionSource<object> copy = new TaskCompletionSource<object>();
@@ -283,6 +287,8 @@ public class UnityTasksTests
             IDisposable tracking = tracked.Track(new UnityWebRequest(new Uri(file).AbsoluteUri, "GET").SendWebRequest());
             Engine.RunUntil(() => autoReport.IsCompleted && tracked.Values.LastOrDefault() == 1);
             tracking.Dispose();
+            // The first report takes the last frame's 0.1 s, a fifth of the 0.5 s
+            Assert.Equal(0.2f, auto.Values.First(), 3);
             Assert.Equal(auto.Values.OrderBy(v => v), auto.Values);
             Assert.True(auto.Values.Count > 2);
             Assert.Equal(1, auto.Values.Last());

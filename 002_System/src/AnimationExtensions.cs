@@ -74,10 +74,10 @@ public static class AnimationExtensions
         // Interpolate
         if (duration > 0)
         {
-            // The first step already uses one frame of time, and the loop stops before 1 so the
-            // final value is set once after it. Example: with duration 2 and a 0.02 delta, i moves
-            // 0.01 per frame and takes about 100 frames.
-            for (float i = Time.deltaTime; i < 1; i += Time.deltaTime / duration)
+            // The first step already uses one frame's share of the duration, and the loop stops
+            // before 1 so the final value is set once after it. Example: with duration 2 and a 0.02
+            // delta, i moves 0.01 per frame and takes about 100 frames.
+            for (float i = Time.deltaTime / duration; i < 1; i += Time.deltaTime / duration)
             {
                 // A curve with no keys is treated as linear rather than evaluated.
                 float delta = curve == null || curve.length == 0 ? i : curve.Evaluate(i);

@@ -70,14 +70,14 @@ public class AdScene
         return AddPlacement(go, placementKey);
     }
 
-    // A unit quad mesh, scaled.
+    // A unit quad mesh, its vertices in the order of Unity's built-in Quad, scaled.
     public static RenterixTexture CreateQuad(string placementKey, Vector3 position, Vector3 scale)
     {
         GameObject go = new GameObject("Quad " + placementKey);
         go.transform.position = position;
         go.transform.localScale = scale;
         Mesh mesh = new Mesh();
-        mesh.vertices = new[] { new Vector3(-0.5f, -0.5f, 0), new Vector3(0.5f, 0.5f, 0), new Vector3(0.5f, -0.5f, 0), new Vector3(-0.5f, 0.5f, 0) };
+        mesh.vertices = new[] { new Vector3(-0.5f, -0.5f, 0), new Vector3(0.5f, -0.5f, 0), new Vector3(-0.5f, 0.5f, 0), new Vector3(0.5f, 0.5f, 0) };
         go.AddComponent<MeshFilter>().mesh = mesh;
         go.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard"));
         return AddPlacement(go, placementKey);

@@ -116,8 +116,8 @@ namespace UnityEngine
             return !b.m_destroyed && b.m_awoken && b.enabled && b.gameObject.activeInHierarchy;
         }
 
-        // Runs the routine to its first yield at once; a behaviour on an inactive object can't
-        // start one.
+        // Runs the routine to its first yield at once, already listed so that deactivating its
+        // object stops it; a behaviour on an inactive object can't start one.
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Coroutine c = new Coroutine(owner, routine);
@@ -127,11 +127,8 @@ namespace UnityEngine
                 c.m_done = true;
                 return c;
             }
+            s_coroutines.Add(c);
             c.Resume();
-            if (!c.m_done)
-            {
-                s_coroutines.Add(c);
-            }
             return c;
         }
 

@@ -98,6 +98,11 @@ namespace UnityEngine
         {
             m_positions[index] = position;
         }
+
+        public Vector3 GetPosition(int index)
+        {
+            return m_positions[index];
+        }
     }
 
     public class Shader : Object
@@ -178,8 +183,8 @@ namespace UnityEngine
             return Create(texture, rect, pivot, pixelsPerUnit);
         }
 
-        // The corners in local units around the pivot: bottom left, top left, top right, bottom
-        // right.
+        // The corners in local units around the pivot, in the order the placements read them
+        // (0 and 1 opposite): bottom left, top right, top left, bottom right.
         public Vector2[] vertices
         {
             get
@@ -188,7 +193,7 @@ namespace UnityEngine
                 float h = rect.height / pixelsPerUnit;
                 float x0 = -pivot.x * w;
                 float y0 = -pivot.y * h;
-                return new[] { new Vector2(x0, y0), new Vector2(x0, y0 + h), new Vector2(x0 + w, y0 + h), new Vector2(x0 + w, y0) };
+                return new[] { new Vector2(x0, y0), new Vector2(x0 + w, y0 + h), new Vector2(x0, y0 + h), new Vector2(x0 + w, y0) };
             }
         }
     }

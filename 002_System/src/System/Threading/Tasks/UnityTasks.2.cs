@@ -552,9 +552,8 @@
              return task.OnComplete(t =>
              {
                  action();
-                 // The action runs first, then the original outcome is rethrown so the returned
-                 // task keeps the antecedent's fault or cancellation.
-                 t.AssertCompletion();
+                 // The action runs first, then the antecedent is unwrapped so the returned task
+                 // keeps its fault or cancellation.
                  return t;
              }, cancellation).Unwrap();
          }
@@ -564,7 +563,6 @@
              return task.OnComplete(t =>
              {
                  action(t);
-                 t.AssertCompletion();
                  return t;
              }, cancellation).Unwrap();
          }

@@ -298,11 +298,16 @@ namespace System.Threading.Tasks
                 var sem = new Semaphore(0, 1);
                 _post(s =>
                 {
-                    d(s);
-                    sem.Release();
+                    try
+                    {
+                        d(s);
+                    }
+                    finally
+                    {
+                        sem.Release();
+                    }
                 }, state);
-                // Waits with no timeout; if the callback throws, Release is never reached and the
-                // caller blocks forever.
+                // Waits with no timeout; the caller is released even when the callback throws.
                 sem.WaitOne();
             }
         }
