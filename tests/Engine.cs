@@ -40,8 +40,7 @@ static class Engine
         {
             try
             {
-                Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
-                Restart();
+                RestartWithNoData();
                 test();
             }
             catch (Exception e)
@@ -52,6 +51,13 @@ static class Engine
         });
         done.Wait();
         error?.Throw();
+    }
+
+    // A new run of the game with a fresh data folder: no saved prefs, no cached images.
+    public static void RestartWithNoData()
+    {
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
+        Restart();
     }
 
     // A new run of the game: an empty scene, the plug-in's statics as they were first, play mode.

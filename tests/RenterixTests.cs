@@ -43,6 +43,23 @@ public class RenterixTests
             string config = PostTo(server, "/config");
             Assert.Contains("\"game\":\"example-game\"", config);
             Assert.Contains("\"uuid\":\"" + userId + "\"", config);
+
+            // A reloaded scene's second manager goes away and leaves the first one's helpers in
+            // charge, even when its own helpers start first (Unity starts objects in any order)
+            object[] Helpers() => new object[] { RenterixImageData.s_imageData, RenterixDownloader.s_downloader, RenterixSender.s_sender, RenterixSampler.s_sampler };
+            object[] helpers = Helpers();
+            GameObject secondObject = new GameObject("RenterixManager");
+            secondObject.SetActive(false);
+            RenterixManager second = secondObject.AddComponent<RenterixManager>();
+            second.m_gameKey = "example-game";
+            second.enabled = false;
+            secondObject.SetActive(true);
+            EngineLoop.Step(0.02f);
+            second.enabled = true;
+            EngineLoop.Step(0.02f);
+            Assert.True(second == null);
+            Assert.Equal(helpers, Helpers());
+            Assert.Equal(16, TextureOf("banner-a").height);
         });
     }
 
@@ -112,6 +129,9 @@ public class RenterixTests
             Assert.Equal(200, sprite.pixelsPerUnit);
             Assert.Same(TextureOf("banner-a"), scene.m_image.GetComponent<Image>().sprite.texture);
             Assert.Equal(400 * 100 / (800f * 600), scene.m_image.ComputeSample(), 4);
+            // A Screen Space Camera canvas with no camera is drawn like an overlay
+            scene.m_image.GetComponentsInParent<Canvas>()[0].renderMode = RenderMode.ScreenSpaceCamera;
+            Assert.Equal(400 * 100 / (800f * 600), scene.m_image.ComputeSample(), 4);
             Assert.Same(scene.m_sprite, RenterixReplace.FindByKey("banner"));
 
             // A placement that starts after the images are in gets its image at once
@@ -179,9 +199,17 @@ public class RenterixTests
             Engine.RunUntil(() => RenterixSampler.s_sampler.GetSendJson() != "");
             Engine.RunUntil(() => RenterixSampler.s_sampler.GetSendJson() == "");
 
-            string samples = PostTo(server, "/samples");
-            Assert.Contains("\"placement_key\":\"banner\"", samples);
-            Assert.Contains("\"game\":\"example-game\"", samples);
+            // Samples follow real time and sends game time, which runs faster here, so a send may
+            // come before a placement's first sample
+            Engine.RunUntil(() => server.Posts.Any(p => p.StartsWith("/samples ") && p.Contains("\"placement_key\":\"banner\"")));
+            Assert.Contains("\"game\":\"example-game\"", PostTo(server, "/samples"));
+
+            // Past the 256 samples that a placement keeps, the newest 256 are sent
+            for (int i = 0; i < 300; i++)
+            {
+                RenterixSampler.s_sampler.RecordSample("many", "image", "campaign", 0.25f, 0.5f);
+            }
+            Assert.Equal(256, RenterixSampler.s_sampler.GetSendJson().Split("3FFF,").Length - 1);
         });
     }
 
@@ -232,6 +260,13 @@ public class RenterixTests
             RenterixManager.CycleTextures();
             Assert.Null(RenterixManager.GetBrandChoiceCampaignGuid());
             Assert.Equal(chosen, RenterixManager.GetBrandChoiceLastCampaignGuid());
+
+            // A brand whose image failed to download is not offered: one brand left is too few
+            Engine.RestartWithNoData();
+            using Server missing = Engine.StartServer(c => c.Replace("\"num\": 3", "\"num\": 2").Replace("/a.png", "/missing.png"));
+            Engine.Connect(missing);
+            RenterixManager.ShowDialog(results.Add);
+            Assert.Equal("No brands available", results.Last());
         });
     }
 
@@ -281,6 +316,24 @@ public class RenterixTests
             string recall = server.Posts.Single(p => p.StartsWith("/recall ") && p.Contains("\"early\":3"));
             Assert.Contains("\"picked\":" + correctIndex + ",\"correct\":" + correctIndex, recall);
             Assert.Contains("\"choiceHistory\":\"" + chosen[0] + "," + chosen[1] + ",\"", recall);
+
+            // A recall needs three images of other brands that are in: with the chosen brand owning
+            // two of the four, or one image missing, there is no recall to show
+            Func<string, string>[] fewOthers =
+            {
+                c => c.Replace("\"num\": 3", "\"num\": 2").Replace("cmp-c\", \"guid\": \"recall", "cmp-a\", \"guid\": \"recall").Replace("cmp-d\", \"guid\": \"recall", "cmp-b\", \"guid\": \"recall"),
+                c => c.Replace("/d.png", "/missing.png"),
+            };
+            foreach (Func<string, string> edit in fewOthers)
+            {
+                Engine.RestartWithNoData();
+                using Server other = Engine.StartServer(c => edit(c).Replace("\"recall_probability\": 0.5", "\"recall_probability\": 1"));
+                Engine.Connect(other);
+                RenterixManager.ShowDialog(results.Add);
+                RenterixManager.SetBrandChoice(0);
+                RenterixManager.ShowDialog(results.Add);
+                Assert.Equal("No brands available", results.Last());
+            }
         });
     }
 
@@ -324,6 +377,17 @@ public class RenterixTests
         Assert.Equal("{\"count\":3,\"rate\":0.25,\"name\":\"ad\",\"inner\":{\"x\":1}}", RenterixManager.JsonFindJson("outer", json));
         Assert.Equal(3, RenterixManager.JsonFindInt("count", json));
         Assert.Equal(0.25f, RenterixManager.JsonFindFloat("rate", json));
+        // JSON numbers keep their point whatever the player's locale writes
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0.25f, RenterixManager.JsonFindFloat("rate", json));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal("ad", RenterixManager.JsonFindString("name", json));
         Assert.Null(RenterixManager.JsonFindJson("missing", json));
         Assert.Equal(0, RenterixManager.JsonFindInt("missing", json));

@@ -41,8 +41,7 @@ public class RenterixDebugOverlay : MonoBehaviour
     {
         //Create a LineRenderer and set it up
         m_lineRenderer = gameObject.AddComponent<LineRenderer>();
-        // The material is created at runtime and is not destroyed in Cleanup, only the
-        // LineRenderer is.
+        // The material is created at runtime, so Cleanup destroys it with the LineRenderer.
         m_lineRenderer.material = new Material(Shader.Find("Sprites/Default"));
         m_lineRenderer.widthMultiplier = 0.1f;
 
@@ -83,9 +82,10 @@ public class RenterixDebugOverlay : MonoBehaviour
         //Tell RenterixReplace component we're done with the debug overlay
         m_replace.StopDebugging();
 
-        //Destroy the LineRenderer if it exists
+        //Destroy the LineRenderer and its material if it exists
         if (m_lineRenderer)
         {
+            Destroy(m_lineRenderer.material);
             Destroy(m_lineRenderer);
             m_lineRenderer = null;
         }

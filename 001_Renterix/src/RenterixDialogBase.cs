@@ -123,6 +123,8 @@ public class RenterixDialogBase : MonoBehaviour
             return null;
         }
 
+        //Only the choices whose image is in can be shown
+        choices = System.Array.FindAll(choices, choice => choice.downloaded);
         if (choices.Length < 2)
         {
             return null;
@@ -172,14 +174,18 @@ public class RenterixDialogBase : MonoBehaviour
             return null;
         }
 
-        //Create a new list of possible brand recalls removing any with the correct campaignGuid
+        //Create a new list of possible brand recalls removing any with the correct campaignGuid or with no image
         List<Renterix.RenterixDownloader.ReplacementImage> otherRecalls = new List<Renterix.RenterixDownloader.ReplacementImage>();
         foreach (Renterix.RenterixDownloader.ReplacementImage recall in recalls)
         {
-            if (recall.campaign != campaignGuid)
+            if (recall.campaign != campaignGuid && recall.downloaded)
             {
                 otherRecalls.Add(recall);
             }
+        }
+        if (otherRecalls.Count < 3)
+        {
+            return null;
         }
 
         //Choose a random index for the correct campaign and fill the rest with other recalls

@@ -96,7 +96,7 @@ namespace UnityEngine
         }
 
         // Destroys at once: OnDisable and OnDestroy run, coroutines stop, and from then on the
-        // object == null.
+        // object == null. An asset such as a Material is only marked destroyed.
         public static void Destroy(Object obj)
         {
             if (obj == null || obj is Transform)
@@ -124,7 +124,11 @@ namespace UnityEngine
                 EngineLoop.s_objects.Remove(go);
                 return;
             }
-            Component component = (Component)obj;
+            if (!(obj is Component component))
+            {
+                obj.m_destroyed = true;
+                return;
+            }
             if (component is MonoBehaviour b && b.m_awoken)
             {
                 EngineLoop.StopCoroutines(b);

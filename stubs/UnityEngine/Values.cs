@@ -279,6 +279,11 @@ namespace UnityEngine
         {
             return Math.Min(a, b);
         }
+
+        public static int Min(int a, int b)
+        {
+            return Math.Min(a, b);
+        }
     }
 
     public struct Keyframe

@@ -77,8 +77,11 @@ namespace Renterix
         void Start()
         {
             // Other components reach the downloader only through this static, so it stays null
-            // until this Start has run.
-            s_downloader = this;
+            // until this Start has run; a duplicate manager's downloader leaves a live one in place.
+            if (s_downloader == null)
+            {
+                s_downloader = this;
+            }
         }
 
         //Build up the m_PlacementTable list
@@ -364,6 +367,11 @@ namespace Renterix
                     //Pick the image for the current texture cycle
                     int index = RenterixManager.GetTextureCycleIndex() % m_tables[i].nImages;
                     ReplacementImage ri = m_tables[i].images[index];
+                    if (ri == null)
+                    {
+                        //The server listed more images than it gave entries for
+                        return null;
+                    }
 
                     //Return the proper image data
                     return RenterixImageData.s_imageData.GetImageData(ri.guid);

@@ -46,13 +46,17 @@ namespace Renterix
         List<ImageData> m_images = null;
         /// <summary>
         /// Set in Start; callers use it before that point only at the risk of a null reference.
+        /// A duplicate manager's helper leaves a live one in place.
         /// </summary>
         public static RenterixImageData s_imageData = null;
 
         // Use this for initialization
         public void Start()
         {
-            s_imageData = this;
+            if (s_imageData == null)
+            {
+                s_imageData = this;
+            }
         }
 
         //Creates a ImageData (if it doesn't already exist)

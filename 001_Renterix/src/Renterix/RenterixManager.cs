@@ -386,7 +386,8 @@ namespace  Renterix
 			int n = json.Length;
 			for (int j = i; j < n; j++) {
 				if (json [j] == ',' || json[j] == '}') {
-					return float.Parse(json.Substring(i, j-i));
+					// JSON writes a point whatever the device's locale.
+					return float.Parse(json.Substring(i, j-i), System.Globalization.CultureInfo.InvariantCulture);
 				}
 			}
 			return 0;

@@ -81,8 +81,10 @@ namespace Renterix
 
         void OnDestroy()
         {
-			// s_placements is created in Init, so Init must run before this.
-			s_placements.Remove (this);
+			// s_placements is created in the first Init, which may not have run yet.
+			if (s_placements != null) {
+				s_placements.Remove (this);
+			}
         }
 
 		public bool IsImageMode()
@@ -294,11 +296,11 @@ namespace Renterix
 				Canvas[] canvases = GetComponentsInParent<Canvas> ();
                 if (canvases != null) {
 					// The outermost canvas decides how corners map to the screen. A Screen Space
-					// Overlay canvas leaves the world corners as they are, which already match
-					// pixel positions.
+					// Overlay canvas, and a Screen Space Camera one with no camera, which is drawn
+					// as an overlay, leave the world corners as they are, which already match pixel
+					// positions.
 					Canvas canvasLastInHierarchy = canvases [canvases.Length - 1];
-					if ((canvasLastInHierarchy.renderMode == RenderMode.ScreenSpaceCamera && canvasLastInHierarchy.worldCamera == null) ||
-						canvasLastInHierarchy.renderMode == RenderMode.WorldSpace) {
+					if (canvasLastInHierarchy.renderMode == RenderMode.WorldSpace) {
 						for (int i = 0; i < 4; ++i) {
 							m_screenVerts [i] = cam.WorldToScreenPoint (m_screenVerts [i]);
 						}					

@@ -40,8 +40,8 @@ namespace Renterix {
 				curSampleIndex = 0;
 				numInstances = 0;
 				jsonSend = "";
-				// A fixed ring of 256 samples. Once it fills, the oldest are overwritten and the
-				// index wraps, so only the newest up-to-256 are sent.
+				// A fixed ring of 256 samples. Once it fills, the oldest are overwritten, so only
+				// the newest up-to-256 are sent.
 				samples = new SingleSample[256];
 				ResetSamples();
 			}
@@ -73,8 +73,11 @@ namespace Renterix {
 				viewInfo.coverages = "";
 				viewInfo.ticks = "";
 
-				for (int i = 0; i < curSampleIndex; ++i) {
-					SingleSample sample = samples [i];
+				// curSampleIndex counts every sample since the reset; past 256 the oldest kept one
+				// sits at curSampleIndex % 256.
+				int numSamples = Mathf.Min(curSampleIndex, samples.Length);
+				for (int i = 0; i < numSamples; ++i) {
+					SingleSample sample = samples [(curSampleIndex - numSamples + i) % samples.Length];
 					viewInfo.coverages += EncodeCoverage (sample.coverage) + ",";
 					viewInfo.ticks += EncodeTick (sample.tick) + ",";
 				}
@@ -92,7 +95,10 @@ namespace Renterix {
 		public static RenterixSampler s_sampler;
 
 		void Start() {
-			s_sampler = this;
+			// A duplicate manager's sampler leaves a live one in place.
+			if (s_sampler == null) {
+				s_sampler = this;
+			}
 			m_placements = new List<PlacementSamples> ();
 		}
 
@@ -116,13 +122,13 @@ namespace Renterix {
 
 		public void RecordSample(string placementKey, string imageGuid, string campaignGuid, float coverage, float duration) {
 			PlacementSamples placement = GetOrCreatePlacemnt(placementKey, imageGuid, campaignGuid);
-			int index = placement.curSampleIndex;			
+			// The ring index wraps while curSampleIndex keeps counting, so ComputeViewInfo sends
+			// the newest 256 samples.
+			int index = placement.curSampleIndex % 256;			
 			placement.samples [index].coverage = coverage;
 			placement.samples [index].duration = duration;
 			placement.samples [index].tick = placement.GetCurrentTick ();
-			// After a wrap, curSampleIndex counts only from the start again, so ComputeViewInfo
-			// sends just the samples written since the wrap.
-			placement.curSampleIndex = (placement.curSampleIndex + 1) % 256;
+			placement.curSampleIndex++;
 		}
 
 		public void ResetSamples() {

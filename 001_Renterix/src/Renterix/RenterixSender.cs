@@ -40,7 +40,11 @@ namespace Renterix
         // Use this for initialization
         void Start()
         {
-            s_sender = this;
+            //A duplicate manager's sender leaves a live one in place
+            if (s_sender == null)
+            {
+                s_sender = this;
+            }
         }
 
         public ServerConfig GetConfig()
