@@ -52,6 +52,21 @@ public class UnityTasksTests
             Engine.RunUntil(() => worker.IsCompleted && ranOn.Count == 4);
             worker.Wait();
             Assert.All(ranOn, id => Assert.Equal(mainThread, id));
+
+            // Work that posts more work leaves it for the next frame, so the frame ends
+            int steps = 0;
+            async Task Yielding()
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    steps++;
+                    await Task.Yield();
+                }
+            }
+            Task yielding = Yielding();
+            EngineLoop.Step(0.02f);
+            Assert.Equal(2, steps);
+            Engine.RunUntil(() => yielding.IsCompleted);
         });
     }
 
@@ -273,20 +288,38 @@ public class UnityTasksTests
             recorder.Interval(0.2f, 0.4f).Report(0.5f);
             Progress<float>[] quarters = recorder.Split(4);
             Progress<float>[] uneven = new Recorder().Split(0.3f);
+            Recorder whole = new Recorder();
+            whole.Split(1)[0].Report(1);
             Assert.Equal(4, quarters.Length);
             Assert.Equal(2, uneven.Length);
             quarters[0].Report(1);
             quarters[3].Report(0.5f);
             Engine.RunFor(0.1f);
             Assert.Equal(new[] { 0.5f, 0.3f, 0.25f, 0.375f }, recorder.Values);
+            Assert.Equal(new[] { 1f }, whole.Values);
 
             Recorder auto = new Recorder();
             Task autoReport = auto.AutoReport(0.5f);
             string file = Path.GetTempFileName();
             Recorder tracked = new Recorder();
             IDisposable tracking = tracked.Track(new UnityWebRequest(new Uri(file).AbsoluteUri, "GET").SendWebRequest());
-            Engine.RunUntil(() => autoReport.IsCompleted && tracked.Values.LastOrDefault() == 1);
+            Task noProgress = ((IProgress<float>)null).AutoReport(0.5f);
+            Engine.RunUntil(() => autoReport.IsCompleted && noProgress.IsCompleted && tracked.Values.LastOrDefault() == 1);
             tracking.Dispose();
+            Assert.Equal(TaskStatus.RanToCompletion, noProgress.Status);
+
+            // Tracking whose result is dropped, not disposed, goes on to the end: here a request
+            // that waits on a listener until it stops
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Recorder dropped = new Recorder();
+            void TrackAndDrop() => dropped.Track(new UnityWebRequest("http://" + listener.LocalEndpoint, "GET").SendWebRequest());
+            TrackAndDrop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Engine.RunFor(0.2f);
+            listener.Stop();
+            Engine.RunUntil(() => dropped.Values.LastOrDefault() == 1, 5);
             // The first report takes the last frame's 0.1 s, a fifth of the 0.5 s
             Assert.Equal(0.2f, auto.Values.First(), 3);
             Assert.Equal(auto.Values.OrderBy(v => v), auto.Values);

@@ -70,8 +70,9 @@ namespace System.Threading.Tasks
         /// <param name="duration">Duration of the wait in seconds</param>
         public static Task AutoReport(this IProgress<float> progress, float duration, CancellationToken cancellation = default)
         {
-            // Progress is reported on the main thread each frame from 0 toward 1 and finally 1.
-            return AnimationExtensions.Interpolate(progress.Report, duration, null, cancellation);
+            // Progress is reported on the main thread each frame from 0 toward 1 and finally 1; with
+            // no handler it only waits.
+            return AnimationExtensions.Interpolate((progress ?? Create<float>(null)).Report, duration, null, cancellation);
         }
 
         private static System.Collections.IEnumerator AutoReportCR(IProgress<float> progress, float duration)
@@ -119,8 +120,9 @@ namespace System.Threading.Tasks
 
             float size = 1f / parts;
             // The inner points run from 2*size to (parts-1)*size, and size itself is the first
-            // point. Example: 4 parts gives point 0.25 with extra points 0.5 and 0.75.
-            float[] splits = Enumerable.Range(2, parts - 2).Select(i => size * i).ToArray();
+            // point. Example: 4 parts gives point 0.25 with extra points 0.5 and 0.75; one part
+            // gives point 1, so its first progress covers it all.
+            float[] splits = Enumerable.Range(2, Math.Max(0, parts - 2)).Select(i => size * i).ToArray();
             return progress.Split(size, splits);
         }
 
@@ -197,10 +199,11 @@ namespace System.Threading.Tasks
         public static IDisposable Track(this IProgress<float> progress, AsyncOperation operation)
         {
             // Disposing the result only cancels the source; the coroutine sees this at its next
-            // frame and stops without reporting 1.
+            // frame and stops without reporting 1. A result that is dropped and finalized
+            // cancels nothing.
             CancellationTokenSource cancelSource = new CancellationTokenSource();
             UnityTasks.StartNew(Task.Factory, TrackProgress(progress, operation, cancelSource.Token));
-            return OnDispose.Fire(cancelSource.Cancel);
+            return OnDispose.Fire(disposing => { if(disposing) cancelSource.Cancel(); });
         }
 
         private static System.Collections.IEnumerator TrackProgress(IProgress<float> progress, AsyncOperation operation, CancellationToken cancellation)

@@ -45,7 +45,7 @@ namespace System.Threading.Tasks
         public static Task Observe(this Task task, string name, LogMode mode = LogMode.Default, Progress progress = null)
         {
             // Log Info
-            if(!task.IsCompleted && mode == LogMode.Default)
+            if(!task.IsCompleted && mode != LogMode.OnlyFailures)
                 LogTaskStatus(name, task.Status);
 
             // Create proxy task
@@ -79,7 +79,7 @@ namespace System.Threading.Tasks
         public static Task<T> Observe<T>(this Task<T> task, string name, LogMode mode = LogMode.Default, Progress progress = null, Func<T, string> formatResult = null)
         {
             // Log Info
-            if(!task.IsCompleted && mode == LogMode.Default)
+            if(!task.IsCompleted && mode != LogMode.OnlyFailures)
                 LogTaskStatus(name, task.Status);
 
             // Create proxy task

@@ -257,8 +257,10 @@ namespace System.Threading.Tasks
         {
             // The count is read outside the lock. Callbacks run while the lock is held, so a
             // callback that posts re-enters the same lock on the same thread, which is allowed.
-            // Work posted during this loop runs in the same frame.
-            while(pendingOperations.Count > 0)
+            // Only the work queued when the frame's Update starts runs; work posted during this
+            // loop waits for the next frame.
+            int count = pendingOperations.Count;
+            while(count-- > 0)
             {
                 lock(pendingLock)
                 {
@@ -309,6 +311,7 @@ namespace System.Threading.Tasks
                 }, state);
                 // Waits with no timeout; the caller is released even when the callback throws.
                 sem.WaitOne();
+                sem.Dispose();
             }
         }
 
@@ -335,16 +338,18 @@ namespace System.Threading.Tasks
                 return false;
             }
 
-            var existing = gameObject.GetComponent<ObjectDisabledListener>() 
-                ?? gameObject.AddComponent<ObjectDisabledListener>();
+            // Compared with Unity's ==, since GetComponent can return a fake null in the editor
+            var existing = gameObject.GetComponent<ObjectDisabledListener>();
+            if(existing == null)
+                existing = gameObject.AddComponent<ObjectDisabledListener>();
             existing.RunningTasks.Enqueue(tcs);
             return true;
         }
 
         private static Exception GetDeactivatedException(GameObject gameObject)
         {
-            // Calling this with a null game object throws instead of returning the exception.
-            return new InvalidOperationException("Task interrupted because the game object '" + gameObject.name + "' is inactive!");
+            // A null or destroyed game object is named "null".
+            return new InvalidOperationException("Task interrupted because the game object '" + (gameObject == null ? "null" : gameObject.name) + "' is inactive!");
         }
 
         void Awake()
