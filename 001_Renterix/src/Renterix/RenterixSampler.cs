@@ -124,7 +124,7 @@ namespace Renterix {
 			PlacementSamples placement = GetOrCreatePlacemnt(placementKey, imageGuid, campaignGuid);
 			// The ring index wraps while curSampleIndex keeps counting, so ComputeViewInfo sends
 			// the newest 256 samples.
-			int index = placement.curSampleIndex % 256;			
+			int index = placement.curSampleIndex % placement.samples.Length;			
 			placement.samples [index].coverage = coverage;
 			placement.samples [index].duration = duration;
 			placement.samples [index].tick = placement.GetCurrentTick ();
