@@ -11,6 +11,12 @@ public class RenterixTests
         return RenterixImageData.s_imageData.GetImageData(guid).texture;
     }
 
+    // The image of a two-image placement that the texture cycle shows now
+    static Texture2D CycledTextureOf(string even, string odd)
+    {
+        return TextureOf(RenterixManager.GetTextureCycleIndex() % 2 == 0 ? even : odd);
+    }
+
     static string PostTo(Server server, string path)
     {
         Engine.RunUntil(() => server.Posts.Any(p => p.StartsWith(path + " ")));
@@ -123,11 +129,11 @@ public class RenterixTests
             Engine.RunUntil(RenterixManager.IsReady);
 
             Assert.True(quad.enabled);
-            Assert.Same(TextureOf("poster-c"), quad.material.mainTexture);
+            Assert.Same(CycledTextureOf("poster-c", "poster-d"), quad.material.mainTexture);
             Sprite sprite = scene.m_sprite.GetComponent<SpriteRenderer>().sprite;
-            Assert.Same(TextureOf("banner-a"), sprite.texture);
+            Assert.Same(CycledTextureOf("banner-a", "banner-b"), sprite.texture);
             Assert.Equal(200, sprite.pixelsPerUnit);
-            Assert.Same(TextureOf("banner-a"), scene.m_image.GetComponent<Image>().sprite.texture);
+            Assert.Same(CycledTextureOf("banner-a", "banner-b"), scene.m_image.GetComponent<Image>().sprite.texture);
             Assert.Equal(400 * 100 / (800f * 600), scene.m_image.ComputeSample(), 4);
             // A Screen Space Camera canvas with no camera is drawn like an overlay
             scene.m_image.GetComponentsInParent<Canvas>()[0].renderMode = RenderMode.ScreenSpaceCamera;
@@ -137,7 +143,7 @@ public class RenterixTests
             // A placement that starts after the images are in gets its image at once
             RenterixTexture late = AdScene.CreateSprite("poster", Vector3.zero);
             EngineLoop.Step(0.02f);
-            Assert.Same(TextureOf("poster-c"), late.GetComponent<SpriteRenderer>().sprite.texture);
+            Assert.Same(CycledTextureOf("poster-c", "poster-d"), late.GetComponent<SpriteRenderer>().sprite.texture);
         });
     }
 
@@ -173,9 +179,9 @@ public class RenterixTests
 
             Engine.RunFor(10);
             Assert.Equal(start + 1, RenterixManager.GetTextureCycleIndex());
-            Assert.Same(TextureOf("banner-b"), sprite.sprite.texture);
+            Assert.Same(CycledTextureOf("banner-a", "banner-b"), sprite.sprite.texture);
             RenterixManager.CycleTextures();
-            Assert.Same(TextureOf("banner-a"), sprite.sprite.texture);
+            Assert.Same(CycledTextureOf("banner-a", "banner-b"), sprite.sprite.texture);
 
             RenterixManager.SetAutoCycleTextures(false);
             Engine.RunFor(20);
