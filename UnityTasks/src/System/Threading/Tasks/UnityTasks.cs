@@ -1,379 +1,780 @@
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Threading;
-using System.Threading.Tasks;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using Debug = UnityEngine.Debug;
-using Object = UnityEngine.Object;
+ using System.Collections;
+ using UnityEngine;
+ using System.Diagnostics;
+ using System.Runtime.ExceptionServices;
+ using System.Threading;
+ using System.Collections.Generic;
+ using System;
+ using Debug = UnityEngine.Debug;
+ using ProgressType = System.IProgress<float>;
 
-namespace System.Threading.Tasks
-{
-    /// <summary>
-    /// Main thread context using syncronization contexts.
-    /// The helper is capable of executing sync and async tasks on the set context.
-    /// If there are multiple instances in the scene, the context is changed as they are added/removed.
-    /// There will allways be a default context for automation, but you can create a new one anytime.
-    /// </summary>
-    public class MainThreadHelper : MonoBehaviour
-    {
-        /// <summary>
-        /// When set, this helper tries to become the default context on Awake.
-        /// </summary>
-        [SerializeField] private bool _default = true;
-        public SynchronizationContext NativeContext { get; private set; }
-        /// <summary>
-        /// False until ActivateDefaultContext has recorded the main thread id.
-        /// </summary>
-        public static bool IsOnMainThread { get { return Thread.CurrentThread.ManagedThreadId == MainThreadId; } }
-        /// <summary>
-        /// Is initialized a single time when running Unity
-        /// </summary>
-        internal static bool Initialized { get; private set; }
+ namespace System.Threading.Tasks
+ {
+     [DebuggerStepThrough]
+     public static class UnityTasks
+     {
+         internal static TaskScheduler _mainThreadScheduler;
+         /// <summary>
+         /// ExecuteSynchronously runs continuations inline when possible, and DenyChildAttach keeps
+         /// continuations from being treated as children of the antecedent.
+         /// </summary>
+         private const TaskContinuationOptions DefaultContinueOptions = TaskContinuationOptions.DenyChildAttach | TaskContinuationOptions.ExecuteSynchronously;
 
-        #region Default MainThreadHelper
-        /// <summary>
-        /// Call this somewhere during startup to ensure MTH is instantiated
-        /// </summary>
-        public static void Init()
-        {
-            ActivateDefaultContext();
-        }
+         /// <summary>
+         /// Strips nested AggregateException layers that each wrap a single error. An aggregate
+         /// holding several errors is returned as is, since no single error represents it. Example:
+         /// Aggregate(Aggregate(IOException)) yields the IOException.
+         /// </summary>
+         public static Exception Unwrap(this AggregateException ae)
+         {
+             while (true)
+             {
+                 if (ae == null) return null;
+                 if (ae.InnerExceptions.Count > 1) return ae;
+                 var newAe = ae.InnerException as AggregateException;
+                 if (newAe == null) return ae.InnerException ?? ae;
+                 ae = newAe;
+             }
+         }
 
-        private static MainThreadHelper automaticContext = null;
-        private static MainThreadHelper instance = null;
+         public static Exception GetError(this Task task)
+         {
+             if (task.Exception != null)
+             {
+                 return task.Exception.Unwrap();
+             }
+             if (task.IsCanceled)
+             {
+                 // A canceled task has no Exception, so one is created to give callers a uniform
+                 // error object.
+                 return new TaskCanceledException(task);
+             }
+             return null;
+         }
 
-        // Ensures there's a function we can call during startup to create the MTH at runtime
-        [RuntimeInitializeOnLoadMethod]
-        static void ActivateDefaultContext()
-        {
-            // Throws in edit mode, so GetOrCreateInstance also fails outside play mode.
-            if(!Application.isPlaying)
-                throw new InvalidOperationException("Edit mode not supported");
+         /// <summary>
+         /// The markErrorHandled flag is accepted but does not change the result; this returns the
+         /// same as the public GetError.
+         /// </summary>
+         private static Exception GetError(this Task task, bool markErrorHandled)
+         {
+             if (task.Exception != null)
+             {
+                 return task.Exception.Unwrap();
+             }
+             if (task.IsCanceled)
+             {
+                 return new TaskCanceledException(task);
+             }
+             return null;
+         }
 
-            Initialized = true;
-            // Must run on the main thread, since every later IsOnMainThread check compares against
-            // this id.
-            MainThreadId = Thread.CurrentThread.ManagedThreadId;
+         /// <summary>
+         /// Rethrows the task's error with its original stack trace; throws if called before the
+         /// task has finished.
+         /// </summary>
+         public static void AssertCompletion(this Task task)
+         {
+             if (!task.IsCompleted)
+             {
+                 throw new InvalidOperationException("Task is not completed yet.");
+             }
+             Exception e = task.GetError();
+             if (e != null) ExceptionDispatchInfo.Capture(e).Throw();
+         }
 
-            // Create 
-            if(automaticContext == null)
-            {
-                var mthObject = new GameObject("[UnityTasks]");
-                // The helper object is hidden and survives scene loads, so it outlives any scene
-                // and is never saved.
-                mthObject.hideFlags = HideFlags.HideAndDontSave;
-                instance = mthObject.AddComponent<MainThreadHelper>();
-                automaticContext = instance;
-                DontDestroyOnLoad(mthObject);
-            }
-            else
-                automaticContext.SetAsDefault();
-        }
+         /// <summary>
+         /// Interprete un IEnumerator as a task.
+         /// If the enumerator fails with an OperationCanceledException
+         /// it is treated as a canceled task.
+         /// The enumerator can return an IEnumerator or a Task that will be joined
+         /// and any other value will be converted to an YieldInstruction.
+         /// </summary>
+         public static Task RunTask(this MonoBehaviour behaviour, IEnumerator enumerator)
+         {
+             var tcs = new TaskCompletionSource<object>();
+             var stack = new Stack<IEnumerator>();
+             stack.Push(enumerator);
+             // Runs on the main thread because StartCoroutine and gameObject may only be touched
+             // there.
+             MainThreadHelper.Execute(
+                 () =>
+                 {
+                     // Starting is skipped if Track returns false; the tcs is handed over there,
+                     // so Track decides how the task ends in that case.
+                     if (ObjectDisabledListener.Track(behaviour == null ? null : behaviour.gameObject, tcs))
+                     {
+                         behaviour.StartCoroutine(RunTaskCR<object>(behaviour, tcs, stack, autoComplete: true));
+                     }
+                 });
+             return tcs.Task;
+         }
 
-        #endregion
+         /// <summary>
+         /// A delay of zero or less starts the coroutine immediately, without going through
+         /// Delayed.
+         /// </summary>
+         public static Task RunTask(this MonoBehaviour behaviour, IEnumerator enumerator, float delay)
+         {
+             if (delay <= 0)
+                 return behaviour.RunTask(enumerator);
+             return Task.CompletedTask.Delayed(delay)
+                 .ContinueWith(t => behaviour.RunTask(enumerator), CancellationToken.None, DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        /// <summary>
-        /// Gets an instance to the Main Thread Helper.
-        /// </summary>
-        public static MainThreadHelper GetOrCreateInstance() 
-        {
-            if(instance == null)
-                ActivateDefaultContext();
-            return instance;
-        }
+         /// <summary>
+         /// Unlike the overload above, this starts the coroutine directly on the calling thread and
+         /// does not check whether the object is active.
+         /// </summary>
+         public static Task<T> RunTask<T>(this MonoBehaviour behaviour, Func<TaskCompletionSource<T>, IEnumerator> continuation)
+         {
+             var tcs = new TaskCompletionSource<T>();
+             var stack = new Stack<IEnumerator>();
+             stack.Push(continuation(tcs));
+             behaviour.StartCoroutine(RunTaskCR(behaviour, tcs, stack, autoComplete: false));
+             return tcs.Task;
+         }
 
-        #region Main Thread Calls
-        /// <summary>
-        /// Executes a task on the main helper thread and and returns a task that completes when the passed task completes.
-        /// </summary>
-        /// <param name="action">The action to execute on the main thread</param>
-        /// <returns>A Task that completes once the action has been executed on the main thread</returns>
-        public static Task ExecuteAsync(Action action, CancellationToken cancellation = default)
-        {
-            // Execute the task
-            var tcs = new TaskCompletionSource<object>();
-            // Assumes an instance exists; if nothing has initialised the helper yet, this throws.
-            lock(instance.pendingLock)
-            {
-                instance.pendingOperations.Enqueue(
-                    new PendingOperation
-                    {
-                        callback = s =>
-                        {
-                            try
-                            {
-                                // Cancellation is checked only when the queued callback runs, not
-                                // when it is enqueued.
-                                if(cancellation.IsCancellationRequested)
-                                    tcs.TrySetCanceled();
-                                else
-                                {
-                                    // Invoke the action and set a completed state
-                                    action();
-                                    tcs.TrySetResult(true);
-                                }
-                            }
-                            catch(Exception ex)
-                            {
-                                tcs.TrySetException(ex);
-                            }
-                        }, 
-                        state = null 
-                    });
-            }
-            return tcs.Task;
-        }
+         /// <summary>
+         /// Drives a stack of nested enumerators by hand so that a yielded IEnumerator is run
+         /// inline and a yielded Task is awaited without blocking. The same stack instance is
+         /// shared when the coroutine is restarted after an awaited task, so progress resumes where
+         /// it stopped.
+         /// </summary>
+         private static IEnumerator RunTaskCR<T>(MonoBehaviour context, TaskCompletionSource<T> tcs, Stack<IEnumerator> stack, bool autoComplete)
+         {
+             while (stack.Count > 0)
+             {
+                 IEnumerator i = stack.Peek();
+                 IEnumerator subCr;
+                 Task subTask;
+                 try
+                 {
+                     if (!i.MoveNext())
+                     {
+                         stack.Pop();
+                         continue;
+                     }
+                 }
+                 catch (OperationCanceledException)
+                 {
+                     tcs.TrySetCanceled();
+                     yield break;
+                 }
+                 catch (Exception ae)
+                 {
+                     tcs.TrySetException(ae);
+                     yield break;
+                 }
+                 subCr = i.Current as IEnumerator;
+                 subTask = i.Current as Task;
+                 if (subCr != null)
+                 {
+                     stack.Push(subCr);
+                 }
+                 else if (subTask != null)
+                 {
+                     // A task that is already completed yields nothing and the loop continues in
+                     // the same frame. Its failure is not propagated here; the enumerator must
+                     // inspect it itself.
+                     if (!subTask.IsCompleted)
+                     {
+                         // The current coroutine ends here and a fresh one is started on
+                         // completion with the same stack, tcs and flag. The enumerator that
+                         // yielded the task stays on top of the stack, so its next MoveNext runs
+                         // after the task finishes, whatever the task's outcome.
+                         subTask.OnComplete(d => { context.StartCoroutine(RunTaskCR(context, tcs, stack, autoComplete)); });
+                         yield break;
+                     }
+                 }
+                 else
+                 {
+                     // Any value that is neither IEnumerator nor Task, including null, is handed
+                     // to the engine's coroutine runner as is.
+                     yield return i.Current;
+                 }
+             }
+             // With autoComplete false the continuation owns the TaskCompletionSource; if it never
+             // set a result, the task faults instead of hanging. TrySet* leaves an already set
+             // result untouched.
+             if (autoComplete)
+             {
+                 tcs.TrySetResult(default(T));
+             }
+             else
+             {
+                 tcs.TrySetException(new InvalidOperationException("Task result was not set"));
+             }
+         }
 
-        /// <summary>
-        /// Executes the action on the Main thread, wait for execution to finish before continuing the execution on this tread
-        /// </summary>
-        /// <param name="action"></param>
-        public static void Execute(Action action)
-        {
-            if(Thread.CurrentThread.ManagedThreadId == MainThreadId)
-                action();
-            else
-                instance.NativeContext.Send(s => action(), null);
-        }
+         public static Task OnComplete(this Task task, Func<Task, IEnumerator> continuation)
+         {
+             return task.ContinueWith(t => RunTask(GetCurrentContext(), continuation(t)), CancellationToken.None, DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        /// <summary>
-        /// Tries to execute an action on the main thread, returning false if there's no helper available to run it on.
-        /// Useful when running non-critical async functions on the main thread.
-        /// </summary>
-        public static bool TryExecute(Action action)
-        {
-            if(IsOnMainThread)
-            {
-                action();
-                return true;
-            }
-            // When there is no helper, the action is dropped and false is returned.
-            return TryPost(action);
-        }
+         public static Task OnComplete<T>(this Task task, Func<TaskCompletionSource<T>, Task, IEnumerator> continuation)
+         {
+             return task.ContinueWith(t => RunTask<T>(GetCurrentContext(), (tcs => continuation(tcs, t))), CancellationToken.None, DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        /// <summary>
-        /// Tries to post an action to be run on the main thread, does not wait for the action to execute before continuing
-        /// </summary>
-        public static bool TryPost(Action action)
-        {
-            return TryPost(RunAction, action);
-        }
+         public static Task<TResult> OnComplete<T, TResult>(this Task<T> task, Func<TaskCompletionSource<TResult>, Task<T>, IEnumerator> continuation)
+         {
+             return task.ContinueWith(t => RunTask<TResult>(GetCurrentContext(), (tcs => continuation(tcs, t))), CancellationToken.None, DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        /// <summary>
-        /// Tries to post an action to be run on the main thread, does not wait for the action to execute before continuing
-        /// </summary>
-        public static bool TryPost(SendOrPostCallback callback, object state)
-        {
-            if(instance != null)
-            {
-                instance.Post(callback, state);
-                return true;
-            }
-            return false;
-        }
+         private static MonoBehaviour GetCurrentContext(MonoBehaviour contextOverride = null)
+         {
+             return contextOverride ?? MainThreadHelper.GetOrCreateInstance();
+         }
 
-        private static void RunAction(object data)
-        {
-            ((Action)data)();
-        }
-        #endregion
+         public static Task StartNew(this TaskFactory factory, IEnumerator enumerator, MonoBehaviour context = null)
+         {
+             return RunTask(GetCurrentContext(context), enumerator);
+         }
 
-        #region Unity Events
-        /// <summary>
-        /// Sets this context as the default.
-        /// </summary>
-        private void SetAsDefault()
-        {
-            instance = this;
-            SynchronizationContext.SetSynchronizationContext(NativeContext);
-            // The scheduler is captured from the context that was just set, so it posts into this
-            // helper's queue.
-            UnityTasks._mainThreadScheduler = TaskScheduler.FromCurrentSynchronizationContext();
-        }
+         public static Task<T> StartNew<T>(this TaskFactory factory, Func<TaskCompletionSource<T>, IEnumerator> enumerator, MonoBehaviour context = null)
+         {
+             return RunTask(GetCurrentContext(context), enumerator);
+         }
 
-        private struct PendingOperation
-        {
-            public SendOrPostCallback callback;
-            public object state;
-        }
+         /// <summary>
+         /// The coroutine is started from a continuation on the synchronization context that was
+         /// current when this was called, so this must be called from the main thread.
+         /// </summary>
+         public static Task Unwrap(this Task<IEnumerator> task, MonoBehaviour context = null)
+         {
+             return task.ContinueWith(t => Run(t.Result, context: context), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
+         }
 
-        private struct TrackInfo
-        {
-            public TaskCompletionSource<object> Completion;
-            public MonoBehaviour Behaviour;
-        }
+         /// <summary>
+         /// A name enables status logging and observation; without a name the task is returned
+         /// unobserved.
+         /// </summary>
+         public static Task Run(this IEnumerator coroutine, string name = null, Progress<float> progress = null, MonoBehaviour context = null)
+         {
+             if (name == null)
+                 return RunTask(context ?? GetCurrentContext(), coroutine);
+             TaskObserver.LogTaskStatus(name, TaskStatus.WaitingForActivation);
+             return RunTask(context ?? GetCurrentContext(), coroutine).Observe(name, TaskObserver.LogMode.Default, progress);
+         }
 
-        private readonly Queue<PendingOperation> pendingOperations = new Queue<PendingOperation>();
-        private readonly object pendingLock = new object();
+         public static IEnumerator WithCancellation(this IEnumerator coroutine, CancellationToken cancellation)
+         {
+             if (!cancellation.CanBeCanceled)
+                 return coroutine;
+             return coroutine.WithValidCancellation(cancellation);
+         }
 
-        public virtual void Post(SendOrPostCallback d, object state)
-        {
-            lock(pendingLock)
-            {
-                pendingOperations.Enqueue(new PendingOperation {
-                    callback = d, state = state
-                });
-            }
-        }
+         /// <summary>
+         /// Cancellation is checked before the first step and after each yield, so a token canceled
+         /// mid-frame takes effect at the next resume by throwing OperationCanceledException, which
+         /// RunTaskCR turns into a canceled task.
+         /// </summary>
+         private static IEnumerator WithValidCancellation(this IEnumerator coroutine, CancellationToken cancellation)
+         {
+             cancellation.ThrowIfCancellationRequested();
+             while (coroutine.MoveNext())
+             {
+                 yield return coroutine.Current;
+                 cancellation.ThrowIfCancellationRequested();
+             }
+         }
 
-        void Awake()
-        {
-            // Create the context
-            NativeContext = new CustomSynchronizationContext(this.Post);
+         /// <summary>
+         /// Continuations run on the scheduler stored in _mainThreadScheduler. If it was never set,
+         /// ContinueWith receives null.
+         /// </summary>
+         internal static TaskScheduler DefaultContinuationScheduler
+         {
+             get { return _mainThreadScheduler; }
+         }
 
-            // Set it as default if needed
-            if(_default)
-            {
-                // The first default helper wins, and later ones only log a warning.
-                if(instance == null)
-                    SetAsDefault();
-                else Debug.LogWarning("[SynchronizationContextHelper] Could not set as default context, context already defined.", this);
-            }
-        }
+         public static Task OnComplete<TResult>(this Task<TResult> task, Action<Task<TResult>> continuationAction, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             return task.ContinueWith(continuationAction, cancellation, continuationOptions ?? DefaultContinueOptions, DefaultContinuationScheduler);
+         }
 
-        void OnDestroy()
-        {
-            if(instance == this)
-            {
-                // When the active helper is destroyed, the automatic helper takes over; with none
-                // left, the context and scheduler are cleared.
-                if(automaticContext != null)
-                    automaticContext.SetAsDefault();
-                else
-                {
-                    // Clean up to avoid issues
-                    SynchronizationContext.SetSynchronizationContext(null);
-                    UnityTasks._mainThreadScheduler = null;
-                    instance = null;
-                }
-            }
-        }
+         public static Task OnComplete(this Task task, Action<Task> continuationAction, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.ContinueWith(continuationAction, cancellation, DefaultContinueOptions, DefaultContinuationScheduler);
+         }
 
-        void Update()
-        {
-            // The count is read outside the lock. Callbacks run while the lock is held, so a
-            // callback that posts re-enters the same lock on the same thread, which is allowed.
-            // Only the work queued when the frame's Update starts runs; work posted during this
-            // loop waits for the next frame.
-            int count = pendingOperations.Count;
-            while(count-- > 0)
-            {
-                lock(pendingLock)
-                {
-                    var operation = pendingOperations.Dequeue();
-                    // An exception from a callback escapes Update and leaves the rest of the queue
-                    // for the next frame.
-                    operation.callback(operation.state);
-                }
-            }
-        }
-        #endregion
+         public static Task<TResult> OnComplete<TResult>(this Task task, Func<Task, TResult> continuationFunction, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             return task.ContinueWith(continuationFunction, cancellation, continuationOptions ?? DefaultContinueOptions, DefaultContinuationScheduler);
+         }
 
-        static int MainThreadId;
-    }
+         public static Task<TNewResult> OnComplete<TResult, TNewResult>(this Task<TResult> task, Func<Task<TResult>, TNewResult> continuationFunction, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             return task.ContinueWith(continuationFunction, cancellation, continuationOptions ?? DefaultContinueOptions, DefaultContinuationScheduler);
+         }
 
-    #region CustomSynchronizationContext
-    internal class CustomSynchronizationContext : SynchronizationContext
-    {
-        readonly Action<SendOrPostCallback, object> _post;
+         public static Task WithFallback(this Task task, Action fallback, Func<Task, bool> condition = null, string name = null, float fallbackDelay = 0, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             return task.WithFallback(() => Task.Run(fallback), condition, name, fallbackDelay, cancellation, continuationOptions);
+         }
 
-        public readonly int ThreadId;
+         public static Task WithFallback(this Task task, Func<Task> fallback, Func<Task, bool> condition = null, string name = null, float fallbackDelay = 0, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             if (fallback == null) throw new ArgumentNullException("fallback");
+             // With no condition only a faulted task falls back; a canceled task passes through
+             // unchanged. A condition overrides this completely, including for successful tasks.
+             return task.ContinueWith(t =>
+             {
+                 if ((condition == null && t.IsFaulted) ||
+                     (condition != null && condition(t)))
+                 {
+                     if (name != null)
+                     {
+                         Debug.LogWarningFormat("Fallback to {0}\n{1}", name, t.GetError());
+                     }
+                     if (fallbackDelay > 0)
+                     {
+                         return Task.CompletedTask.Delayed(fallbackDelay)
+                             .OnComplete(d => fallback()).Unwrap();
+                     }
+                     return fallback();
+                 }
+                 return t;
+             }, cancellation, continuationOptions ?? DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        public CustomSynchronizationContext(Action<SendOrPostCallback, object> post)
-        {
-            this._post = post;
-            this.ThreadId = Thread.CurrentThread.ManagedThreadId;
-        }
+         public static Task<TResult> WithFallback<TResult>(this Task<TResult> task, Func<TResult> fallback, Func<Task<TResult>, bool> condition = null, string name = null, float fallbackDelay = 0, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             return task.WithFallback(() => Task.Run(fallback), condition, name, fallbackDelay, cancellation, continuationOptions);
+         }
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            // If we're already on the main thread, just directly invoke it
-            if(Thread.CurrentThread.ManagedThreadId == ThreadId)
-                base.Send(d, state);
-            else
-            {
-                // Run on main thread and wait for it to finish
-                var sem = new Semaphore(0, 1);
-                _post(s =>
-                {
-                    try
-                    {
-                        d(s);
-                    }
-                    finally
-                    {
-                        sem.Release();
-                    }
-                }, state);
-                // Waits with no timeout; the caller is released even when the callback throws.
-                sem.WaitOne();
-                sem.Dispose();
-            }
-        }
+         public static Task<TResult> WithFallback<TResult>(this Task<TResult> task, Func<Task<TResult>> fallback, Func<Task<TResult>, bool> condition = null, string name = null, float fallbackDelay = 0, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null)
+         {
+             if (fallback == null) throw new ArgumentNullException("fallback");
+             return task.ContinueWith(t =>
+             {
+                 if ((condition == null && t.IsFaulted) ||
+                     (condition != null && condition(t)))
+                 {
+                     if (name != null)
+                     {
+                         Debug.LogWarningFormat("Fallback to {0}\n{1}", name, ((Task)t).GetError());
+                     }
+                     if (fallbackDelay > 0)
+                     {
+                         return Task.CompletedTask.Delayed(fallbackDelay)
+                             .OnComplete(d => fallback()).Unwrap();
+                     }
+                     return fallback();
+                 }
+                 return t;
+             }, cancellation, continuationOptions ?? DefaultContinueOptions, DefaultContinuationScheduler).Unwrap();
+         }
 
-        public override void Post(SendOrPostCallback d, object state)
-        {
-            _post(d, state);
-        }
-    }
-    #endregion
+         public static Task<T> OnSuccess<T>(this Task task, Func<Task, T> function, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null, TaskScheduler scheduler = null)
+         {
+             var tcs = new TaskCompletionSource<T>();
+             task.ContinueWith(t =>
+             {
+                 // Cancellation is checked only when the antecedent completes; the continuation
+                 // itself is registered with CancellationToken.None, so tcs is always completed
+                 // one way or another.
+                 if (cancellation.IsCancellationRequested)
+                 {
+                     tcs.TrySetCanceled();
+                     return;
+                 }
+                 // Faults and cancellation are copied from the antecedent, and function runs only
+                 // on success; exceptions it throws fault the returned task.
+                 if (!tcs.TryCopyError(t, false))
+                 {
+                     try
+                     {
+                         tcs.TrySetResult(function(t));
+                     }
+                     catch (Exception e)
+                     {
+                         tcs.TrySetException(e);
+                     }
+                 }
+             }, CancellationToken.None, continuationOptions ?? DefaultContinueOptions, scheduler ?? DefaultContinuationScheduler);
+             return tcs.Task;
+         }
 
-    /// <summary>
-    /// Automatically destroys a gameobject if it becomes inactive
-    /// </summary>
-    internal class ObjectDisabledListener : MonoBehaviour
-    {
-        public readonly Queue<TaskCompletionSource<object>> RunningTasks = new Queue<TaskCompletionSource<object>>();
+         public static Task DelayWithProgress(float duration, ProgressType progress, int updates = 10)
+         {
+             if (updates <= 0) throw new ArgumentOutOfRangeException("updates", "Updates must be greater than zero.");
+             return Task.Factory.StartNew(DelayWithProgressCR(duration, progress, updates));
+         }
 
-        public static bool Track(GameObject gameObject, TaskCompletionSource<object> tcs)
-        {
-            // An object that is null or inactive fails the task at once instead of being tracked.
-            if(gameObject == null || !gameObject.activeInHierarchy)
-            {
-                tcs.TrySetException(GetDeactivatedException(gameObject));
-                return false;
-            }
+         private static IEnumerator DelayWithProgressCR(float duration, ProgressType progress, int updates)
+         {
+             // The duration is split into equal steps. Example: duration 2 with 10 updates waits
+             // 0.2 s ten times and reports 0.1, 0.2 … 1.0.
+             float wait = duration / updates;
+             for (int i = 0; i < updates; i++)
+             {
+                 yield return new WaitForSeconds(wait);
+                 if (progress != null) progress.Report((i + 1) / (float)updates);
+             }
+         }
 
-            // Compared with Unity's ==, since GetComponent can return a fake null in the editor
-            var existing = gameObject.GetComponent<ObjectDisabledListener>();
-            if(existing == null)
-                existing = gameObject.AddComponent<ObjectDisabledListener>();
-            existing.RunningTasks.Enqueue(tcs);
-            return true;
-        }
+         /// <summary>
+         /// The result completes no earlier than minWait seconds unless delayErrorOnly is set and
+         /// the task succeeded first, in which case success is returned at once and only failures
+         /// are held back.
+         /// </summary>
+         public static Task WithMinWait(this Task task, float minWait, bool delayErrorOnly = false)
+         {
+             Task delay = DelayCR(minWait).Run();
+             return Task.WhenAny(task, delay).OnComplete(t =>
+             {
+                 if (delayErrorOnly && t.Result == task && task.Status == TaskStatus.RanToCompletion)
+                         return task;
+                 return delay.OnComplete(t2 => task).Unwrap();
+             }).Unwrap();
+         }
 
-        private static Exception GetDeactivatedException(GameObject gameObject)
-        {
-            // A null or destroyed game object is named "null".
-            return new InvalidOperationException("Task interrupted because the game object '" + (gameObject == null ? "null" : gameObject.name) + "' is inactive!");
-        }
+         public static Task Delayed(this Task task, float seconds, CancellationToken cancellation = default(CancellationToken))
+         {
+             if (seconds < 0)
+                 throw new ArgumentOutOfRangeException("delay", "Delay can't be negative");
+             // A delay of zero returns the same task instance, not a new one.
+             if (seconds == 0) return task;
+             // After the delay, the original task is returned, so its result or error passes
+             // through unchanged; the delay itself does not turn a fault into success.
+             return task.OnComplete((Func<Task, IEnumerator>)(t => DelayCR(seconds).WithCancellation(cancellation)), cancellation)
+                        .Unwrap()
+                        .OnComplete(t => task)
+                        .Unwrap();
+         }
 
-        void Awake()
-        {
-            hideFlags = HideFlags.HideInInspector | HideFlags.DontSaveInBuild;
-        }
+         public static Task<T> Delayed<T>(this Task<T> task, float seconds)
+         {
+             // Reading Result rethrows a fault wrapped in AggregateException.
+             return ((Task)task).Delayed(seconds).OnComplete(t => task.Result);
+         }
 
-        void OnApplicationQuit()
-        {
-            // On quit the tasks are dropped without being failed, so shutdown disabling does not
-            // raise deactivation errors.
-            RunningTasks.Clear();
-        }
+         private static IEnumerator DelayCR(float duration)
+         {
+             // Counts frame time with Time.deltaTime, so the delay follows game time and
+             // overshoots by up to one frame; a duration of zero or less finishes without
+             // yielding.
+             for (float time = 0; time < duration; time += Time.deltaTime)
+             {
+                 yield return null;
+             }
+         }
 
-        void OnDisable()
-        {
-            // One shared exception instance fails every task that is still pending.
-            if(RunningTasks.Count <= 0) return;
+         /// <summary>
+         /// Handle any error in a generic way.
+         /// If an error from a subtask is not handled, it will produce warnings in the log.
+         /// </summary>
+         /// <param name="task"></param>
+         /// <param name="handler"></param>
+         /// <returns>A task that will faulted if not handled it</returns>
+         public static Task OnError(this Task task, Action<Exception> handler)
+         {
+             var tcs = new TaskCompletionSource<object>();
+             task.OnComplete(t =>
+             {
+                 // A task that ended successfully produces no error, and the returned task is then
+                 // canceled, not completed.
+                 var e = t.GetError();
+                 if (e == null)
+                 {
+                     tcs.TrySetCanceled();
+                     return;
+                 }
+                 try
+                 {
+                     handler(e);
+                     tcs.TrySetResult(null);
+                 }
+                 catch (Exception ex)
+                 {
+                     tcs.TrySetException(ex);
+                 }
+             });
+             return tcs.Task;
+         }
 
-            // Set the status of all remaining tasks to be excepions
-            var deactivated = GetDeactivatedException(gameObject);
-            while(RunningTasks.Count > 0)
-                RunningTasks.Dequeue()
-                    .TrySetException(deactivated);
-        }
-    }
-}
+         /// <summary>
+         /// Handle an error of some type.
+         /// If the task error is of a different type, the task will not return a erro but it will be faulted.
+         /// </summary>
+         /// <param name="task"></param>
+         /// <param name="handler"></param>
+         /// <typeparam name="T">The error type to be handle</typeparam>
+         /// <returns>A task that will faulted if not handled it</returns>
+         public static Task OnError<T>(this Task task, Action<T> handler) where T : Exception
+         {
+             var tcs = new TaskCompletionSource<object>();
+             task.OnComplete(t =>
+             {
+                 // An error of another type, or no error, also ends the returned task as canceled,
+                 // so the original error is not passed on.
+                 T e = t.GetError() as T;
+                 if (e == null)
+                 {
+                     tcs.TrySetCanceled();
+                     return;
+                 }
+                 try
+                 {
+                     handler(e);
+                     tcs.TrySetResult(null);
+                 }
+                 catch (Exception ex)
+                 {
+                     tcs.TrySetException(ex);
+                 }
+             });
+             return tcs.Task;
+         }
+
+         public static Task Finally(this Task task, Action<Task> action, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.OnComplete(t =>
+             {
+                 action(t);
+                 return t;
+             }, cancellation).Unwrap();
+         }
+
+         public static Task Finally(this Task task, Action action, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.OnComplete(t =>
+             {
+                 action();
+                 return t;
+             }, cancellation).Unwrap();
+         }
+
+         public static Task<T> Finally<T>(this Task<T> task, Action action, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.OnComplete(t =>
+             {
+                 action();
+                 // The action runs first, then the antecedent is unwrapped so the returned task
+                 // keeps its fault or cancellation.
+                 return t;
+             }, cancellation).Unwrap();
+         }
+
+         public static Task<T> Finally<T>(this Task<T> task, Action<Task<T>> action, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.OnComplete(t =>
+             {
+                 action(t);
+                 return t;
+             }, cancellation).Unwrap();
+         }
+
+         public static Task OnSuccess(this Task task, Action<Task> action, CancellationToken cancellation = default(CancellationToken), TaskContinuationOptions? continuationOptions = null, TaskScheduler scheduler = null)
+         {
+             var tcs = new TaskCompletionSource<object>();
+             task.ContinueWith(t =>
+             {
+                 if (cancellation.IsCancellationRequested)
+                 {
+                     tcs.TrySetCanceled();
+                     return;
+                 }
+                 if (!tcs.TryCopyError(t, false))
+                 {
+                     try
+                     {
+                         action(t);
+                         tcs.TrySetResult(null);
+                     }
+                     catch (Exception e)
+                     {
+                         tcs.TrySetException(e);
+                     }
+                 }
+             }, CancellationToken.None, continuationOptions ?? DefaultContinueOptions, scheduler ?? DefaultContinuationScheduler);
+             return tcs.Task;
+         }
+
+         public static Task OnSuccess(this Task task, Action action, CancellationToken cancellation = default(CancellationToken))
+         {
+             return task.OnSuccess(t => action(), cancellation);
+         }
+
+         public static Task<T> OnSuccess<T>(this Task task, Func<Task<T>> function)
+         {
+             return task.OnSuccess(t => function()).Unwrap();
+         }
+
+         public static Task OnSuccess(this Task task, Func<Task> function)
+         {
+             return task.OnSuccess(t => function()).Unwrap();
+         }
+
+         public static Task<T> OnSuccess<T>(this Task task, Func<T> function)
+         {
+             return task.OnSuccess(t => function());
+         }
+
+         public static Task OnSuccess<T>(this Task<T> task, Action<T> action)
+         {
+             return ((Task)task).OnSuccess(t => action(task.Result));
+         }
+
+         public static Task<TResult> OnSuccess<T, TResult>(this Task<T> task, Func<T, Task<TResult>> function)
+         {
+             return ((Task)task).OnSuccess(t => function(task.Result)).Unwrap();
+         }
+
+         public static Task<TResult> OnSuccess<T, TResult>(this Task<T> task, Func<T, TResult> function)
+         {
+             return ((Task)task).OnSuccess(t => function(task.Result));
+         }
+
+         public static Task OnSuccess<T>(this Task<T> task, Func<T, Task> function)
+         {
+             return ((Task)task).OnSuccess(t => function(task.Result)).Unwrap();
+         }
+
+         public static Task OnSuccess(this Task task, IEnumerator coroutine)
+         {
+             return task.OnSuccess(() => Task.Factory.StartNew(coroutine));
+         }
+
+         public static Task OnSuccess<T>(this Task<T> task, Func<T, IEnumerator> coroutine)
+         {
+             return task.OnSuccess(result => Task.Factory.StartNew(coroutine(result)));
+         }
+
+         public static Task ThenComplete(this Task task, TaskCompletionSource<object> tcs)
+         {
+             return task.OnComplete(t =>
+             {
+                 // The continuation returned here still faults when t fails, because
+                 // AssertCompletion rethrows after tcs has been completed.
+                 if (!tcs.TryCopyError(t))
+                     tcs.TrySetResult(null);
+                 t.AssertCompletion();
+             });
+         }
+
+         public static Task<T> ThenComplete<T>(this Task<T> task, TaskCompletionSource<T> tcs)
+         {
+             return task.OnComplete(t =>
+             {
+                 if (!tcs.TryCopyError(t))
+                     tcs.TrySetResult(t.Result);
+                 return t.Result;
+             });
+         }
+
+         public static bool TryCopyError<T>(this TaskCompletionSource<T> tcs, Task t)
+         {
+             return tcs.TryCopyError(t, true);
+         }
+
+         private static bool TryCopyError<T>(this TaskCompletionSource<T> tcs, Task t, bool markErrorHandled)
+         {
+             // Only completed tasks can be copied. SetException and SetCanceled are used instead
+             // of the Try* forms, so copying into a tcs that is already complete throws.
+             if (!t.IsCompleted) throw new InvalidOperationException("Task is not completed");
+             if (t.IsFaulted)
+             {
+                 tcs.SetException(t.GetError(markErrorHandled));
+                 return true;
+             }
+             if (t.IsCanceled)
+             {
+                 tcs.SetCanceled();
+                 return true;
+             }
+             return false;
+         }
+
+         public static void TryCopyResult<T>(this TaskCompletionSource<T> tcs, Task<T> t)
+         {
+             if (!tcs.TryCopyError(t)) tcs.SetResult(t.Result);
+         }
+
+         public static void TryCopyResult(this TaskCompletionSource<object> tcs, Task t)
+         {
+             if (!tcs.TryCopyError(t)) tcs.SetResult(null);
+         }
+
+         public static IEnumerator ToEnumerator(this Task task, string name = null, float timeOut = -1, bool ignoreErrors = false)
+         {
+             // A negative timeOut means wait without limit.
+             Task toWait = timeOut < 0 ? task : task.TimeOut(TimeSpan.FromSeconds(timeOut), name == null ? "Timed out" : name + " Timed out");
+             if (name != null) toWait = toWait.Observe(name);
+             // Yielding the task suspends the caller until it finishes when run by RunTaskCR; the
+             // polling loop below covers runners that return at once, such as the engine's own
+             // StartCoroutine.
+             if (toWait.Status <= TaskStatus.WaitingForChildrenToComplete)
+             {
+                 yield return toWait;
+                 while (toWait.Status <= TaskStatus.WaitingForChildrenToComplete)
+                 {
+                     yield return null;
+                 }
+             }
+             // With ignoreErrors the enumerator ends normally even when the awaited task faulted
+             // or timed out.
+             if (!ignoreErrors) toWait.AssertCompletion();
+         }
+
+         public static TaskYieldInstruction ToYieldInstruction(this Task task)
+         {
+             return new TaskYieldInstruction(task);
+         }
+
+         public static TaskYieldInstruction<T> ToYieldInstruction<T>(this Task<T> task)
+         {
+             return new TaskYieldInstruction<T>(task);
+         }
+
+         public static Task TimeOut(this Task t, float seconds, string message = null)
+         {
+             return Task.Factory.StartNew(TimeOutCR(t, TimeSpan.FromSeconds(seconds), message));
+         }
+
+         public static Task<T> TimeOut<T>(this Task<T> t, float seconds, string message = null)
+         {
+             return Task.Factory.StartNew<T>(tcs => TimeOutCR(tcs, t, TimeSpan.FromSeconds(seconds), message));
+         }
+
+         public static Task TimeOut(this Task t, TimeSpan duration, string message = null)
+         {
+             return Task.Factory.StartNew(TimeOutCR(t, duration, message));
+         }
+
+         private static IEnumerator TimeOutCR(Task t, TimeSpan duration, string message)
+         {
+             // A negative duration disables the timeout and just waits for the task.
+             if (duration < TimeSpan.Zero)
+             {
+                 yield return t.ToEnumerator();
+                 yield break;
+             }
+
+             var cancellation = new CancellationTokenSource();
+             Task timeout = Task.CompletedTask.Delayed((float)duration.TotalSeconds, cancellation.Token);
+             Task<Task> any = Task.WhenAny(t, timeout);
+             yield return any;
+             // Cancelling the timer stops its delay coroutine once the race is decided, whichever
+             // side won.
+             cancellation.Cancel();
+             if (any.Result == timeout)
+             {
+                 // On a timeout the wrapped task keeps running; only the returned task faults.
+                 throw new TimeoutException(message ?? "Task timed out");
+             }
+
+             t.AssertCompletion();
+         }
+
+         private static IEnumerator TimeOutCR<T>(TaskCompletionSource<T> tcs, Task<T> t, TimeSpan duration, string message)
+         {
+             // Result is read only after the inner timeout coroutine has completed without
+             // throwing, so t is known to have succeeded.
+             yield return TimeOutCR(t, duration, message);
+             tcs.SetResult(t.Result);
+         }
+     }
+ }
