@@ -353,7 +353,7 @@ public class RenterixDialogBase : MonoBehaviour
         public int num;             //Number of images in the dialog
         public string c0;           //Campaign guid for choice 0
         public string c1;           //Campaign guid for choice 1
-        public int picked;          //The pcik 
+        public int picked;          //Index of the picked image
         public int early;           //The number of dialogs shown before this one
     }
 
@@ -364,7 +364,7 @@ public class RenterixDialogBase : MonoBehaviour
         public string r1;           //Campaign guid for recall 1
         public string r2;           //Campaign guid for recall 2
         public string r3;           //Campaign guid for recall 3
-        public int picked;          //The pcik 
+        public int picked;          //Index of the picked image
         public int correct;         //The correct campaign picked or -1
         public int early;           //The number of dialogs shown before this one
         public string choiceHistory;    //The choices picked for a choice recall pair

@@ -14,8 +14,8 @@ namespace Renterix
             public string guid;             //Void guid
             public string campaignGuid;     //Void campaign guid
             public Texture2D texture;       //Replacement image
-            public Sprite imageSprite;      //Used as image tabl
-            public Color borderColor;       //(Brand choice only)a
+            public Sprite imageSprite;      //Sprite for a UI Image
+            public Color borderColor;       //(Brand choice only)
             public string aspectRatio;
             public List<PPUSprite> ppuSprites;  //For each dynamic pixels per unit
 

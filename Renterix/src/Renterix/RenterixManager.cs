@@ -41,7 +41,7 @@ namespace  Renterix
 		private static bool m_bSuccess = false;
 		private static bool m_bReady = false;
 		private static string m_choiceCampaignGuid = null;
-		private static string m_lastChoiceCampaginGuid = null;
+		private static string m_lastChoiceCampaignGuid = null;
         private static string m_appUniqueUserId = "";
 
         protected static int s_cycleIndex = 0;
@@ -154,7 +154,7 @@ namespace  Renterix
 				m_choiceCampaignGuid = id.campaignGuid;
 			}
 			// Keeps the pick even after CycleTextures clears m_choiceCampaignGuid.
-			m_lastChoiceCampaginGuid = m_choiceCampaignGuid;
+			m_lastChoiceCampaignGuid = m_choiceCampaignGuid;
 
             s_popUp.SetPickedChoice(index);
             s_popUp.Hide("Ok");
@@ -198,7 +198,7 @@ namespace  Renterix
 
 		public static string GetBrandChoiceLastCampaignGuid()
 		{
-			return m_lastChoiceCampaginGuid;
+			return m_lastChoiceCampaignGuid;
 		}
 
         private void Awake () {
@@ -333,7 +333,7 @@ namespace  Renterix
 
 			i += key.Length + 1;
 			int n = json.Length;
-			int start = i + n;
+			int end = i + n;
 			int level = 0;
 			for (int j = i; j < n; j++) {
 				if (json [j] == '{') {
@@ -345,12 +345,12 @@ namespace  Renterix
 				if (json[j] == '}') {
 					level--;
 					if (level == 0) {
-						start = j + 1;
+						end = j + 1;
 						break;
 					}
 				}
 			}
-			return json.Substring (i, start - i);
+			return json.Substring (i, end - i);
 		}
 
 		// finds value int "key":12

@@ -25,7 +25,7 @@ namespace Renterix
 		// original renderers
 
 		[HideInInspector]
-		protected GameObject m_orignalImage;
+		protected GameObject m_originalImage;
 
         [HideInInspector]
         protected SpriteRenderer m_originalSprite;
@@ -127,20 +127,20 @@ namespace Renterix
 			m_originalMesh = GetComponent<MeshFilter> ();
 			m_originalMeshRenderer = GetComponent<MeshRenderer> ();
 
-			// m_orignalImage is never assigned here, so image mode depends on a subclass setting
+			// m_originalImage is never assigned here, so image mode depends on a subclass setting
 			// it before Init.
-			if (m_orignalImage == null && m_originalSprite == null && m_originalMesh == null ) {
+			if (m_originalImage == null && m_originalSprite == null && m_originalMesh == null ) {
                 Warn("RenterixTexture Componenet is not applied to GameObject with either an Image, SpriteRenderer, or MeshRenderer Comonent");
                 return;
             }
 
-            if (m_orignalImage != null) {
+            if (m_originalImage != null) {
                 if (m_originalSprite != null || m_originalMesh != null) {
                     Warn("RenterixTexture is applied to both an Image and a SpriteRender or MeshRenderer.  Only the image will be modified.");
                 }
             }
 
-			if (m_orignalImage != null) {
+			if (m_originalImage != null) {
 				m_bImageMode = true;
 			} else {
 				m_bImageMode = false;
@@ -218,7 +218,7 @@ namespace Renterix
 		// pretty print debug text
 		public string GetDebugText() {
 			if (
-				(m_bImageMode && m_orignalImage == null) || 
+				(m_bImageMode && m_originalImage == null) || 
 				(!m_bImageMode && m_originalSprite == null && m_originalMesh == null) ||
 				(m_placementKey == "")
 			) {
@@ -290,7 +290,7 @@ namespace Renterix
 
 			if (m_bImageMode) {
 				// get unclamped corners
-				m_orignalImage.GetComponent<RectTransform>().GetWorldCorners(m_screenVerts);
+				m_originalImage.GetComponent<RectTransform>().GetWorldCorners(m_screenVerts);
 
 				// convert to screen space
 				Canvas[] canvases = GetComponentsInParent<Canvas> ();

@@ -102,7 +102,7 @@ namespace Renterix {
 			m_placements = new List<PlacementSamples> ();
 		}
 
-		public PlacementSamples GetOrCreatePlacemnt(string placementKey, string imageGuid, string campaignGuid) {
+		public PlacementSamples GetOrCreatePlacement(string placementKey, string imageGuid, string campaignGuid) {
 			// get the matching-id sample
 			foreach (PlacementSamples placement in m_placements) {
 				if (placement.viewInfo.placement_key == placementKey && placement.viewInfo.image_guid == imageGuid && placement.viewInfo.campaign_guid == campaignGuid) {
@@ -121,7 +121,7 @@ namespace Renterix {
 		}
 
 		public void RecordSample(string placementKey, string imageGuid, string campaignGuid, float coverage, float duration) {
-			PlacementSamples placement = GetOrCreatePlacemnt(placementKey, imageGuid, campaignGuid);
+			PlacementSamples placement = GetOrCreatePlacement(placementKey, imageGuid, campaignGuid);
 			// The ring index wraps while curSampleIndex keeps counting, so ComputeViewInfo sends
 			// the newest 256 samples.
 			int index = placement.curSampleIndex % placement.samples.Length;			

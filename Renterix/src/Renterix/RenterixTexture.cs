@@ -12,14 +12,14 @@ namespace Renterix
             //An Image on this GameObject turns on image mode
             if (GetComponent<Image>() != null)
             {
-                m_orignalImage = gameObject;
+                m_originalImage = gameObject;
             }
             base.Init();
         }
 
         public override bool IsImageActive()
         {
-            return m_orignalImage.GetComponent<Image>().enabled && m_orignalImage.activeInHierarchy;
+            return m_originalImage.GetComponent<Image>().enabled && m_originalImage.activeInHierarchy;
         }
 
         protected override void ApplyTextureToImage(RenterixImageData.ImageData id, Texture2D t)
@@ -29,14 +29,14 @@ namespace Renterix
             {
                 id.imageSprite = Sprite.Create(t, new Rect(0f, 0f, (float)t.width, (float)t.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
             }
-            m_orignalImage.GetComponent<Image>().sprite = id.imageSprite;
+            m_originalImage.GetComponent<Image>().sprite = id.imageSprite;
         }
 
         protected override void SetRendererEnabled(bool bEnabled)
         {
-            if (m_orignalImage != null)
+            if (m_originalImage != null)
             {
-                m_orignalImage.GetComponent<Image>().enabled = bEnabled;
+                m_originalImage.GetComponent<Image>().enabled = bEnabled;
             }
             else if (m_originalSprite != null)
             {
