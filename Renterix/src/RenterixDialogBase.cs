@@ -145,7 +145,7 @@ public class RenterixDialogBase : MonoBehaviour
             // them.
             if (m_choicesShown[i].imageSprite == null)
             {
-                m_choicesShown[i].imageSprite = Sprite.Create(m_choicesShown[i].texture, new Rect(0f, 0f, (float)m_choicesShown[i].texture.width, (float)m_choicesShown[i].texture.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
+                m_choicesShown[i].imageSprite = Sprite.Create(m_choicesShown[i].texture, new Rect(0f, 0f, m_choicesShown[i].texture.width, m_choicesShown[i].texture.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
             }
         }
 
@@ -211,7 +211,7 @@ public class RenterixDialogBase : MonoBehaviour
         {
             if (m_recallsShown[i].imageSprite == null)
             {
-                m_recallsShown[i].imageSprite = Sprite.Create(m_recallsShown[i].texture, new Rect(0f, 0f, (float)m_recallsShown[i].texture.width, (float)m_recallsShown[i].texture.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
+                m_recallsShown[i].imageSprite = Sprite.Create(m_recallsShown[i].texture, new Rect(0f, 0f, m_recallsShown[i].texture.width, m_recallsShown[i].texture.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
             }
         }
 

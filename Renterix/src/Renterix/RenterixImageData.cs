@@ -77,9 +77,9 @@ namespace Renterix
             // non-integer part makes int.Parse throw.
             if (splitColor.Length == 3)
             {
-                float r = (float)int.Parse(splitColor[0]);
-                float g = (float)int.Parse(splitColor[1]);
-                float b = (float)int.Parse(splitColor[2]);
+                float r = int.Parse(splitColor[0]);
+                float g = int.Parse(splitColor[1]);
+                float b = int.Parse(splitColor[2]);
                 id.borderColor = new Color(r / 255.0f, g / 255.0f, b / 255.0f);
             }
             

@@ -181,7 +181,7 @@ namespace  Renterix
                     return;
                 }
                 // The dialog is created lazily on first use and then reused.
-                s_popUp = Instantiate(s_manager.m_dialogPrefab) as RenterixDialogBase;
+                s_popUp = Instantiate(s_manager.m_dialogPrefab);
                 if (s_popUp == null)
                 {
                     Debug.Log("Could not create RenterixDialogBase");

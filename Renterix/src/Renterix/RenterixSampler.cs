@@ -133,8 +133,7 @@ namespace Renterix {
 
 		public void ResetSamples() {
 			for (int i = 0; i < m_placements.Count; ++i) {
-				PlacementSamples s = m_placements[i];
-				s.ResetSamples ();
+				m_placements[i].ResetSamples ();
 			}
 		}
 

@@ -27,7 +27,7 @@ namespace Renterix
             //The sprite is made once per image and kept on its ImageData
             if (id.imageSprite == null)
             {
-                id.imageSprite = Sprite.Create(t, new Rect(0f, 0f, (float)t.width, (float)t.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
+                id.imageSprite = Sprite.Create(t, new Rect(0f, 0f, t.width, t.height), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
             }
             m_originalImage.GetComponent<Image>().sprite = id.imageSprite;
         }

@@ -354,7 +354,7 @@
                  {
                      if (name != null)
                      {
-                         Debug.LogWarningFormat("Fallback to {0}\n{1}", name, ((Task)t).GetError());
+                         Debug.LogWarningFormat("Fallback to {0}\n{1}", name, t.GetError());
                      }
                      if (fallbackDelay > 0)
                      {
