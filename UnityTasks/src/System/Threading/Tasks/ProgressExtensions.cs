@@ -52,7 +52,7 @@ namespace System.Threading.Tasks
         }
         #endregion
 
-        #region Helpers
+        #region AutoReport
         /// <summary>
         /// Waits asynchronously using the desired timing
         /// and reports the progress of the wait.
